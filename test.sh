@@ -4,6 +4,11 @@
 set -uo pipefail
 cd "$(dirname "$0")"
 bash build.sh || exit 1
+# As root: the HTTPS stand-ins behind the program's fixed URLs (uploads.example, shop-profiles.example).
+if [ "$(id -u)" -eq 0 ]; then
+  bash stubs/https-up.sh start || exit 1
+  trap 'bash stubs/https-up.sh stop' EXIT
+fi
 runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 out=tests/RoShopWatcher.Client.Tests/bin/Debug/net48
 log=$(mktemp)

@@ -317,8 +317,9 @@ namespace RoShopWatcher.Client
                 using (Process process = Process.GetProcessById(pid))
                 {
                     // A different start time means the PID was reused by another process, which
-                    // counts as not alive.
-                    return process.StartTime.ToUniversalTime().Ticks == expectedStartTicks;
+                    // counts as not alive. Another process's reading of it may differ by
+                    // milliseconds, so within one second counts as the same.
+                    return Math.Abs(process.StartTime.ToUniversalTime().Ticks - expectedStartTicks) < TimeSpan.TicksPerSecond;
                 }
             }
             catch (ArgumentException) { return false; }

@@ -742,8 +742,9 @@ namespace RoShopWatcher.Client {
             try {
                 using (var process = Process.GetProcessById(pid)) {
                     // A matching start time tells the original parent apart from a later process
-                    // that reused its PID.
-                    return process.StartTime.ToUniversalTime().Ticks == expectedStartTicks;
+                    // that reused its PID. Another process's reading of it may differ by
+                    // milliseconds, so within one second counts as matching.
+                    return Math.Abs(process.StartTime.ToUniversalTime().Ticks - expectedStartTicks) < TimeSpan.TicksPerSecond;
                 }
             } catch (ArgumentException) {
                 return false;

@@ -105,7 +105,7 @@ namespace RoShopWatcher.Client
             try
             {
                 using (Process process = Process.GetProcessById(pid))
-                    return process.StartTime.ToUniversalTime().Ticks == expectedStartTicks;
+                    return Math.Abs(process.StartTime.ToUniversalTime().Ticks - expectedStartTicks) < TimeSpan.TicksPerSecond;
             }
             catch (ArgumentException) { return false; }
             catch (InvalidOperationException) { return false; }
