@@ -9,6 +9,13 @@ if [ -f stubs/Makefile ]; then
   make -s -C stubs
   for out in src/bin/Debug/net48 tests/RoShopWatcher.Client.Tests/bin/Debug/net48; do
     cp stubs/build/lib/*.so "$out"/ 2>/dev/null || true
+    # Mono's own config sends every kernel32.dll import to its internal library; this sends them
+    # to libkernel32.so.
+    config=$out/RoShopWatcher.Client.exe.config
+    [ -f "$config" ] || printf '<configuration>\n</configuration>\n' > "$config"
+    grep -q 'dllmap dll="i:kernel32.dll"' "$config" || sed -i 's|</configuration>|  <dllmap dll="i:kernel32.dll" target="kernel32" os="!windows" />\n</configuration>|' "$config"
   done
 fi
-if [ -f stubs/build/PresentationCore.dll ]; then cp stubs/build/PresentationCore.dll src/bin/Debug/net48/; fi
+if [ -f stubs/build/PresentationCore.dll ]; then
+  for out in src/bin/Debug/net48 tests/RoShopWatcher.Client.Tests/bin/Debug/net48; do cp stubs/build/PresentationCore.dll "$out"/; done
+fi

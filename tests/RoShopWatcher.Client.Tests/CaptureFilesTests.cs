@@ -49,7 +49,8 @@ namespace RoShopWatcher.Client.Tests
         public void AHelperThatFailsEndsAsAnErrorAndCleanupRemovesItsSession()
         {
             // Under the test runner the executable is the runner itself, so the helper that Start
-            // launches is a real process that rejects the helper arguments and exits with code 1.
+            // launches is a real process that rejects the helper arguments (its message shows in
+            // the test output) and exits with code 1.
             var controller = new MemoryCaptureController();
             controller.Start();
             string directory = MemoryCaptureController.GetSessionDirectory(controller.SessionId);
