@@ -35,15 +35,9 @@ namespace RoShopWatcher.Client.Tests
 
     public class CaptureStartTests : IDisposable
     {
-        private readonly string home = Path.Combine(Path.GetTempPath(), "rsw-capture-" + Guid.NewGuid().ToString("N"));
-        private readonly string oldHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        private readonly TemporaryDataHome home = new TemporaryDataHome();
 
-        public CaptureStartTests() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", home); }
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldHome);
-            if (Directory.Exists(home)) Directory.Delete(home, true);
-        }
+        public void Dispose() { home.Dispose(); }
 
         [Fact]
         public void AHelperThatFailsEndsAsAnErrorAndCleanupRemovesItsSession()

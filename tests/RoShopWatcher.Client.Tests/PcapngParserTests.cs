@@ -12,23 +12,12 @@ namespace RoShopWatcher.Client.Tests
     public class PcapngParserTests : IDisposable
     {
         private const string Client = "192.168.0.2:50001", Server = "10.0.0.1:5121", Flow = Client + ">" + Server;
-        private readonly string home = Path.Combine(Path.GetTempPath(), "rsw-pcap-" + Guid.NewGuid().ToString("N"));
-        private readonly string oldHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        // The outbox lands in this folder.
+        private readonly TemporaryDataHome data = new TemporaryDataHome();
 
-        public PcapngParserTests()
-        {
-            // LocalApplicationData follows XDG_DATA_HOME under Mono, so the outbox lands in here.
-            Directory.CreateDirectory(home);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-        }
+        public void Dispose() { data.Dispose(); }
 
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldHome);
-            Directory.Delete(home, true);
-        }
-
-        private string File(string name) { return Path.Combine(home, name); }
+        private string File(string name) { return Path.Combine(data.Folder, name); }
         private static DateTime Ms(int ms) { return T0.AddMilliseconds(ms); }
         private string Capture(byte[] stream, string name) { return new PcapngWriter().Send(Server, Client, 1, stream, 1000, T0).Save(File(name)); }
 
@@ -201,7 +190,7 @@ namespace RoShopWatcher.Client.Tests
         [Fact]
         public void ParsedCaptureIsLinkedAndSavedToTheOutbox()
         {
-            string session = Path.Combine(home, Guid.NewGuid().ToString("N"));
+            string session = Path.Combine(data.Folder, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(session);
             byte[] stream = Join(Stand(9, 10, 60, 70), Board(9, "本日開店"), VendingList(9));
             string capture = new PcapngWriter()
@@ -225,7 +214,7 @@ namespace RoShopWatcher.Client.Tests
             OutboxWriteResult saved = LocalOutbox.Save(result);
 
             Assert.Equal(new object[] { 1, 1, 0 }, new object[] { saved.ObservationCount, saved.BatchCount, saved.OversizeObservationCount });
-            string file = Assert.Single(Directory.GetFiles(Path.Combine(home, "RoShopWatcher", "outbox")));
+            string file = Assert.Single(Directory.GetFiles(Path.Combine(data.Folder, "RoShopWatcher", "outbox")));
             Assert.StartsWith("pending-" + result.CaptureId + "-001-", Path.GetFileName(file));
             var record = (Dictionary<string, object>)((System.Collections.ArrayList)new JavaScriptSerializer()
                 .Deserialize<Dictionary<string, object>>(System.IO.File.ReadAllText(file))["observations"])[0];

@@ -34,4 +34,27 @@ namespace RoShopWatcher.Client.Tests
                 if (Directory.Exists(directory) && !Directory.EnumerateFileSystemEntries(directory).Any()) Directory.Delete(directory);
         }
     }
+
+    /// <summary>
+    /// Points LocalApplicationData, which Mono reads from XDG_DATA_HOME at each call, at a new
+    /// temporary folder until disposed, so the program's data root (outbox, capture runs) starts
+    /// empty there.
+    /// </summary>
+    internal sealed class TemporaryDataHome : IDisposable
+    {
+        private readonly string old = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "rsw-home-" + Guid.NewGuid().ToString("N"));
+
+        public TemporaryDataHome()
+        {
+            Directory.CreateDirectory(Folder);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", old);
+            if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
+        }
+    }
 }

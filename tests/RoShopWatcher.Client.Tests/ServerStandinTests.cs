@@ -23,20 +23,17 @@ namespace RoShopWatcher.Client.Tests
             public void Report(UploadProgress value) { All.Add(value.Message); }
             public string Last { get { return All[All.Count - 1]; } }
         }
-        private readonly string home = Path.Combine(Path.GetTempPath(), "rsw-upload-" + Guid.NewGuid().ToString("N"));
-        private readonly string oldHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        // The outbox is a fresh folder.
+        private readonly TemporaryDataHome home = new TemporaryDataHome();
 
         public UploadServiceTests()
         {
-            // LocalApplicationData follows XDG_DATA_HOME under Mono, so the outbox is a fresh folder.
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
             File.Delete(Standin.Data("next-answers.json"));
         }
         public void Dispose()
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldHome);
             File.Delete(Standin.Data("next-answers.json"));
-            Directory.Delete(home, true);
+            home.Dispose();
         }
         private static string Pending(int daysOld = 0)
         {
