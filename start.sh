@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Sets up and starts everything a measurement needs, with the stand-ins of stubs/, then the
-# program. Run as root after ./build.sh:
+# program. Run as root (it runs ./build.sh first):
 #   ./start.sh            the main window, as an ordinary user (default "roshop", made if missing)
 #   ./start.sh --wizard   the wizard (--memory-profile-wizard), as root
 # Ctrl-C, or the program's window closing, ends everything it started.
@@ -21,8 +21,8 @@ state=${PKTMON_STANDIN_DIR:-/tmp/pktmon-standin}
 work=/var/tmp/roshopwatcher-start
 build=src/bin/Debug/net48
 
-[ -f "$build/RoShopWatcher.Client.exe" ] || bash build.sh
-make -s -C stubs
+# build.sh also builds the stand-ins and puts the Windows API replacements beside the exe.
+bash build.sh >/dev/null
 id "$user" >/dev/null 2>&1 || useradd -m -s /bin/bash "$user"
 home=$(getent passwd "$user" | cut -d: -f6)
 # The program keeps profiles/ beside its exe, so it runs from a folder its user can write.
@@ -31,8 +31,6 @@ game=$home/Ragexe
 runs=$home/.local/share/RoShopWatcher/captures/pktmon_memory_runs
 mkdir -p "$app/System32" "$game" "$work"
 find "$build" -maxdepth 1 -type f -exec cp {} "$app"/ \;
-cp stubs/build/lib/*.so "$app"/
-if [ -f stubs/build/PresentationCore.dll ]; then cp stubs/build/PresentationCore.dll "$app"/; fi
 install -m 0755 stubs/pktmon "$app/System32/pktmon.exe"
 cp stubs/build/Ragexe.exe "$game"/
 chown -R "$user:" "$app" "$game"
