@@ -80,8 +80,8 @@ if [ "$mode" = main ]; then
   "$game/Ragexe.exe" --profile >"$work/profile.json"
   bash stubs/https-up.sh start "$work/https-data" "$work/profile.json"
   https=1
-  # The helper runs pktmon as System32/pktmon.exe from its session folder (../shared/PLAN.md),
-  # so each new session folder gets the stand-in as soon as it appears.
+  # The helper runs pktmon as System32/pktmon.exe from its session folder (Mono gives no Windows
+  # folder, so the path is relative), so each new session folder gets the stand-in at once.
   while :; do
     for dir in "$runs"/*/; do
       [ -d "$dir" ] && [ ! -e "$dir/System32/pktmon.exe" ] || continue

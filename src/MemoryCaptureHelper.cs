@@ -37,7 +37,7 @@ namespace RoShopWatcher.Client {
             Directory.CreateDirectory(Path.GetDirectoryName(ownership));
             var protection = SecureCaptureSession.CreateProtectedDirectory(
                 ownership,
-                SecureCaptureSession.DirectoryPolicy(System.Security.Principal.WindowsIdentity.GetCurrent().User)
+                SecureCaptureSession.DirectoryPolicy(SecureCaptureSession.CurrentUser())
             );
             var current = Process.GetCurrentProcess();
             MemoryCaptureController.WriteJson(Path.Combine(ownership, "owner.json"), new {

@@ -11,7 +11,8 @@ namespace RoShopWatcher.Client
 {
     /// <summary>
     /// Reads a pcapng capture as pktmon's etl2pcap writes it, reassembles the server-to-client side
-    /// of each TCP connection and decodes the game packets described in ro-protocol.md.
+    /// of each TCP connection and decodes the game packets in it (a 2-byte little-endian id, then a
+    /// fixed size or a 2-byte length; names in code page 932).
     /// </summary>
     internal static class PcapngParser
     {

@@ -37,6 +37,9 @@ HERE = os.path.dirname(os.path.abspath(__file__))
 UPLOAD_HOST, UPLOAD_PATH = "uploads.example", "/roshopwatcher/submit_v11.php"
 PROFILE_HOST, PROFILE_PATH = "shop-profiles.example", "/roshopwatcher/profiles/current.json"
 MAX_BODY = 5 * 1024 * 1024
+SIGNING_KEY = os.path.join(HERE, "profile-signing-key.pem")
+CERT, CERT_KEY = os.path.join(HERE, "build", "https", "server.crt"), os.path.join(HERE, "build", "https", "server.key")
+BIND, PORT = "127.0.0.1", 443
 control_lock = threading.Lock()
 args = None
 
@@ -109,8 +112,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         for name, content in headers:
             self.send_header(name, content)
         self.end_headers()
-        if self.command != "HEAD":
-            self.wfile.write(data)
+        self.wfile.write(data)
 
     def route(self, method):
         host = (self.headers.get("Host") or "").split(":")[0].lower()
@@ -131,9 +133,6 @@ class Handler(http.server.BaseHTTPRequestHandler):
 
     def do_POST(self):
         self.route("POST")
-
-    def do_HEAD(self):
-        self.route("HEAD")
 
     def upload(self):
         try:
@@ -175,7 +174,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         except (OSError, ValueError) as e:
             return self.answer(503, {"ok": False, "error": "no profile: " + str(e)})
         payload = json.dumps(profile, ensure_ascii=False).encode("utf-8")
-        signature = bytearray(sign(payload, args.key))
+        signature = bytearray(sign(payload, SIGNING_KEY))
         if forced is not None and forced.get("bad_signature"):
             signature[0] ^= 1
         self.answer(200, {"payload_base64": base64.b64encode(payload).decode("ascii"),
@@ -187,19 +186,14 @@ def main():
     parser = argparse.ArgumentParser(description="HTTPS stand-ins for uploads.example and shop-profiles.example")
     parser.add_argument("--data", required=True, help="folder of accepted submissions and control files")
     parser.add_argument("--profile-file", required=True, help="MemoryProfile JSON (Ragexe.exe --profile)")
-    parser.add_argument("--key", default=os.path.join(HERE, "profile-signing-key.pem"))
-    parser.add_argument("--cert", default=os.path.join(HERE, "build", "https", "server.crt"))
-    parser.add_argument("--cert-key", default=os.path.join(HERE, "build", "https", "server.key"))
-    parser.add_argument("--bind", default="127.0.0.1")
-    parser.add_argument("--port", type=int, default=443)
     args = parser.parse_args()
     os.makedirs(args.data, exist_ok=True)
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-    context.load_cert_chain(args.cert, args.cert_key)
-    server = http.server.ThreadingHTTPServer((args.bind, args.port), Handler)
+    context.load_cert_chain(CERT, CERT_KEY)
+    server = http.server.ThreadingHTTPServer((BIND, PORT), Handler)
     # The handshake runs in each request's thread, so a stalled client cannot hold accept().
     server.socket = context.wrap_socket(server.socket, server_side=True, do_handshake_on_connect=False)
-    print("https_standin: serving %s and %s on %s:%d" % (UPLOAD_HOST, PROFILE_HOST, args.bind, args.port),
+    print("https_standin: serving %s and %s on %s:%d" % (UPLOAD_HOST, PROFILE_HOST, BIND, PORT),
           file=sys.stderr, flush=True)
     server.serve_forever()
 

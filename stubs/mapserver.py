@@ -1,8 +1,8 @@
 #!/usr/bin/env python3
 """Stands in for the game's map server, which cannot run here. Listens on a loopback port and,
 for each client (stubs/build/Ragexe.exe), plays the scenario file in a loop until the client
-leaves: map moves, stand entries, vending boards, item lists and buying stores, laid out exactly
-as ../shared/ro-protocol.md says (names in code page 932), with a pause between steps.
+leaves: map moves, stand entries, vending boards, item lists and buying stores, laid out as the
+game sends them (little-endian, names in code page 932), with a pause between steps.
 
     python3 stubs/mapserver.py [--host 127.0.0.1] [--port 5121] [--scenario stubs/scenario.json]
 
@@ -19,9 +19,9 @@ import struct
 import threading
 import time
 
-# Item sizes of 0x0800 in the order the reader tries them: the first one whose size divides the
-# list's item bytes is the layout it reads.
-LAYOUTS = [("V53", 53), ("V64", 64), ("V63", 63), ("V47", 47), ("V22", 22)]
+# Item sizes of 0x0800 that the scenario uses, in the order the reader tries them (before any
+# other): the first one whose size divides the list's item bytes is the layout it reads.
+LAYOUTS = [("V53", 53), ("V64", 64)]
 
 
 def text(value, size):
@@ -36,19 +36,17 @@ def pos_dir(x, y, direction):
 
 
 def vending_item(layout, item):
-    wide = layout in ("V64", "V63")
+    wide = layout == "V64"
     cards = item.get("cards", [0, 0, 0, 0])
     data = struct.pack("<IHHB", item["price"], item["count"], item["index"], item["type"])
     data += struct.pack("<I" if wide else "<H", item["item_id"])
     data += struct.pack("<BBB", item.get("identified", 1), item.get("damaged", 0), item.get("refine", 0))
     data += struct.pack("<4I" if wide else "<4H", *cards)
-    if layout != "V22":
-        options = item.get("options", []) + [[0, 0, 0]] * (5 - len(item.get("options", [])))
-        data += b"".join(struct.pack("<HhB", *option) for option in options)
-        if layout != "V47":
-            data += struct.pack("<IH", item.get("location", 0), item.get("view", 0))
-        if layout == "V64":
-            data += struct.pack("<B", item.get("grade", 0))
+    options = item.get("options", []) + [[0, 0, 0]] * (5 - len(item.get("options", [])))
+    data += b"".join(struct.pack("<HhB", *option) for option in options)
+    data += struct.pack("<IH", item.get("location", 0), item.get("view", 0))
+    if wide:
+        data += struct.pack("<B", item.get("grade", 0))
     if len(data) != dict(LAYOUTS)[layout]:
         raise ValueError("item does not fit %s" % layout)
     return data
@@ -82,16 +80,13 @@ def build(packet, host_ip, port, host):
     if kind == "vending_list":
         layout = packet["layout"]
         items = b"".join(vending_item(layout, item) for item in packet["items"])
-        if layout == "V22":
-            return struct.pack("<HHI", 0x0133, 8 + len(items), packet["aid"]) + items
         read_as = next(name for name, size in LAYOUTS if len(items) % size == 0)
         if read_as != layout:
             raise ValueError("a %s list of %d items reads as %s" % (layout, len(packet["items"]), read_as))
         return struct.pack("<HHII", 0x0800, 12 + len(items), packet["aid"], packet["unique_id"]) + items
     if kind == "buying_list":
-        wide = packet.get("item_id_bytes", 2) == 4
-        items = b"".join(struct.pack("<IHB" + ("I" if wide else "H"), item["price"], item["count"],
-                                     item["type"], item["item_id"]) for item in packet["items"])
+        items = b"".join(struct.pack("<IHBH", item["price"], item["count"], item["type"], item["item_id"])
+                         for item in packet["items"])
         return struct.pack("<HHIII", 0x0818, 16 + len(items), packet["aid"], packet["store_id"],
                            packet["zeny_limit"]) + items
     raise ValueError("unknown packet kind: %s" % kind)

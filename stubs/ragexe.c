@@ -1,8 +1,9 @@
 /* Stands in for the game client Ragexe.exe, which cannot run here. It keeps the world name in
  * two places and the current map name in one, NUL-terminated, inside the first mapping of its
  * image (all of the image that Mono's Process.MainModule covers), connects to the map server
- * (stubs/mapserver.py), keeps the connection open, reads the server's packets with the framing
- * of ../shared/ro-protocol.md and writes the new map's name on every map move, as the game does.
+ * (stubs/mapserver.py), keeps the connection open, reads the server's packets (a 2-byte id, then
+ * a fixed size or a 2-byte length) and writes the new map's name on every map move, as the game
+ * does.
  *
  *   Ragexe.exe <world> <host> <port> <first map>   runs until killed or the server closes
  *   Ragexe.exe --profile                            prints this build's MemoryProfile JSON

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -18,15 +19,16 @@ namespace RoShopWatcher.Client.Tests
     internal sealed class RunningClient : IDisposable
     {
         public static readonly string Exe = FindExe(AppDomain.CurrentDomain.BaseDirectory);
-        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly TcpListener listener;
         private readonly TcpClient server;
         public readonly Process Process;
         public readonly string ProfileJson;
         public readonly MemoryProfile Profile;
         public readonly string Flow;
 
-        public RunningClient(string world)
+        public RunningClient(string world, int port = 0)
         {
+            listener = new TcpListener(IPAddress.Loopback, port);
             using (var print = Process.Start(new ProcessStartInfo(Exe, "--profile") { UseShellExecute = false, RedirectStandardOutput = true }))
             {
                 ProfileJson = print.StandardOutput.ReadToEnd();
@@ -39,6 +41,11 @@ namespace RoShopWatcher.Client.Tests
             if (!accept.Wait(10000)) { Dispose(); throw new TimeoutException("Ragexe.exe did not connect"); }
             server = accept.Result;
             Flow = server.Client.RemoteEndPoint + ">" + server.Client.LocalEndPoint;
+        }
+
+        public void Send(byte[] packet)
+        {
+            server.GetStream().Write(packet, 0, packet.Length);
         }
 
         private static string FindExe(string directory)
@@ -151,6 +158,47 @@ namespace RoShopWatcher.Client.Tests
                     Assert.Throws<InvalidDataException>(() => session.ReadString(session.ImageSize - 64));
                     Assert.Contains(client.Flow, session.Flows());
                 }
+            }
+        }
+
+        // The wizard's map scan, run as root with the pktmon stand-in, which the scan starts as
+        // System32/pktmon.exe from the current folder (Mono has no Windows folder).
+        [Fact]
+        public void MapScanFindsTheMapPositionAfterTwoMapMoves()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "rsw-scan-" + Guid.NewGuid().ToString("N"));
+            var oldDirectory = Environment.CurrentDirectory;
+            Directory.CreateDirectory(Path.Combine(folder, "System32"));
+            File.Copy(Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(RunningClient.Exe)), "pktmon"), Path.Combine(folder, "System32", "pktmon.exe"));
+            try
+            {
+                using (new TemporaryDataHome())
+                // The map server's port lies below the client's, so the parser, which sees no
+                // handshake, takes the client's side as the client.
+                using (var client = new RunningClient("Noatun", 5121))
+                using (var session = new MemoryProfileDiscoverySession(client.Process.Id))
+                using (var scanning = new ManualResetEventSlim())
+                {
+                    Environment.CurrentDirectory = folder;
+                    var finish = false;
+                    Task.Run(() =>
+                    {
+                        scanning.Wait(60000);
+                        client.Send(PcapngWriter.MapMove("izlude"));
+                        Thread.Sleep(2500);
+                        client.Send(PcapngWriter.MapMove("geffen"));
+                        Thread.Sleep(2500);
+                        finish = true;
+                    });
+                    var result = MemoryCaptureHelper.DiscoverProfile(session, text => { if (text.StartsWith("マップ移動")) scanning.Set(); }, null, CancellationToken.None, () => finish);
+                    Assert.Equal(new[] { "izlude", "geffen" }, result.Maps);
+                    Assert.Equal(new[] { CompatibilityProfiles.Rva(client.Profile.MapRva) }, result.Candidates);
+                }
+            }
+            finally
+            {
+                Environment.CurrentDirectory = oldDirectory;
+                Directory.Delete(folder, true);
             }
         }
     }

@@ -10,7 +10,7 @@ namespace RoShopWatcher.Client.Tests
     /// <summary>
     /// Writes small pcapng files (a section header in either byte order, one Ethernet interface
     /// with an optional if_tsresol of 10^-digits, enhanced packet blocks of Ethernet/IPv4/TCP
-    /// frames) and builds the game packets laid out as in ro-protocol.md.
+    /// frames) and builds the game packets as PcapngParser reads them.
     /// </summary>
     internal sealed class PcapngWriter
     {
