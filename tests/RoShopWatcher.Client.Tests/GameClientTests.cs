@@ -166,20 +166,19 @@ namespace RoShopWatcher.Client.Tests
         [Fact]
         public void MapScanFindsTheMapPositionAfterTwoMapMoves()
         {
-            var folder = Path.Combine(Path.GetTempPath(), "rsw-scan-" + Guid.NewGuid().ToString("N"));
             var oldDirectory = Environment.CurrentDirectory;
-            Directory.CreateDirectory(Path.Combine(folder, "System32"));
-            File.Copy(Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(RunningClient.Exe)), "pktmon"), Path.Combine(folder, "System32", "pktmon.exe"));
-            try
+            using (var home = new TemporaryDataHome())
+            // The map server's port lies below the client's, so the parser, which sees no
+            // handshake, takes the client's side as the client.
+            using (var client = new RunningClient("Noatun", 5121))
+            using (var session = new MemoryProfileDiscoverySession(client.Process.Id))
+            using (var scanning = new ManualResetEventSlim())
             {
-                using (new TemporaryDataHome())
-                // The map server's port lies below the client's, so the parser, which sees no
-                // handshake, takes the client's side as the client.
-                using (var client = new RunningClient("Noatun", 5121))
-                using (var session = new MemoryProfileDiscoverySession(client.Process.Id))
-                using (var scanning = new ManualResetEventSlim())
+                Directory.CreateDirectory(Path.Combine(home.Folder, "System32"));
+                File.Copy(Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(RunningClient.Exe)), "pktmon"), Path.Combine(home.Folder, "System32", "pktmon.exe"));
+                Environment.CurrentDirectory = home.Folder;
+                try
                 {
-                    Environment.CurrentDirectory = folder;
                     var finish = false;
                     Task.Run(() =>
                     {
@@ -194,11 +193,7 @@ namespace RoShopWatcher.Client.Tests
                     Assert.Equal(new[] { "izlude", "geffen" }, result.Maps);
                     Assert.Equal(new[] { CompatibilityProfiles.Rva(client.Profile.MapRva) }, result.Candidates);
                 }
-            }
-            finally
-            {
-                Environment.CurrentDirectory = oldDirectory;
-                Directory.Delete(folder, true);
+                finally { Environment.CurrentDirectory = oldDirectory; }
             }
         }
     }
