@@ -72,7 +72,8 @@ namespace RoShopWatcher.Client
                 }
                 else if (readStatus == "メモリ読取中")
                 {
-                    readStatus = "取得済み";
+                    // As in StopAndSave, "acquired" needs a world from the last reading.
+                    readStatus = currentWorld != null ? "取得済み" : "未取得";
                 }
             }
         }
@@ -487,7 +488,7 @@ namespace RoShopWatcher.Client
                 MemoryCaptureHelper.WriteMemoryDiagnostic(new InvalidOperationException("memory_context_not_linked"));
             }
             List<ShopObservation> contextVerified = parsed.Shops
-                .Where(shop => shop.ContextVerified && !String.IsNullOrWhiteSpace(shop.World) && !String.IsNullOrWhiteSpace(shop.Map))
+                .Where(shop => shop.ContextVerified && !String.IsNullOrWhiteSpace(shop.World) && !String.IsNullOrWhiteSpace(shop.Map) && shop.RecordKind != "position")
                 .ToList();
             lock (samples)
             {

@@ -57,6 +57,9 @@ namespace RoShopWatcher.Client
                 // Invalid data in one file must not prevent falling back to the next file.
                 catch (ArgumentException) { }
                 catch (InvalidDataException) { }
+                catch (InvalidOperationException) { }
+                catch (InvalidCastException) { }
+                catch (FormatException) { }
             }
             return null;
         }

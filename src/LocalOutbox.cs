@@ -38,10 +38,10 @@ namespace RoShopWatcher.Client
             foreach (Dictionary<string, object> record in records)
             {
                 // A sizing id of the same length as a real one (32 hex characters, Guid "N"
-                // format) makes the measured size match the final file. 5243904 is 5 MiB plus 1
-                // KiB, the same as the JsonBytes default, so a result just over the cap is
-                // measured rather than cut off.
-                int singleSize = JsonBytes(CreateEnvelope(parsed, new[] { record }, SizingSubmissionId), 5243904).Length;
+                // format) makes the measured size match the final file. Sizing allows the 64 MiB
+                // of oversize files, so a result well over the cap is measured rather than
+                // thrown.
+                int singleSize = JsonBytes(CreateEnvelope(parsed, new[] { record }, SizingSubmissionId), MaximumOversizeJsonLength).Length;
                 if (singleSize > MaximumBytesPerFile)
                 {
                     // Closes the open batch first so the batch files keep the order in which the
@@ -59,7 +59,7 @@ namespace RoShopWatcher.Client
                 // batch is closed and the listing starts a new one. A single listing already fits,
                 // so a new batch is never empty or too big.
                 if (candidateRecords.Count > MaximumObservationsPerFile ||
-                    JsonBytes(CreateEnvelope(parsed, candidateRecords, SizingSubmissionId), 5243904).Length > MaximumBytesPerFile)
+                    JsonBytes(CreateEnvelope(parsed, candidateRecords, SizingSubmissionId), MaximumOversizeJsonLength).Length > MaximumBytesPerFile)
                 {
                     batches.Add(currentBatch);
                     currentBatch = new List<Dictionary<string, object>> { record };

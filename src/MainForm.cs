@@ -47,7 +47,7 @@ namespace RoShopWatcher.Client {
                     return;
                 }
                 settings.RoTrafficOnly=check.Checked;
-                ClientSettingsStore.Save(settings);
+                SaveSettings(check,EventArgs.Empty);
             };
             actions.Controls.Add(check);
         }
@@ -70,6 +70,7 @@ namespace RoShopWatcher.Client {
         private readonly ToolTip memoryStatusTip=new ToolTip();
         private Timer profileTimer;
         private bool processingCapture;
+        private bool uploadAfterStartupCapture;
         public MainForm(ClientSettings loadedSettings){
             settings=loadedSettings??ClientSettings.CreateDefault();
             Text="RoShopwatcher";Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);
@@ -202,7 +203,7 @@ namespace RoShopWatcher.Client {
             var autoRetryCheckBox=new CheckBox{Text="送信失敗時に自動再送",Checked=settings.AutoRetry,
                 AutoSize=true,BackColor=Ui.Back,Margin=new Padding(0,0,18,4)};
             autoRetryCheckBox.CheckedChanged+=delegate{settings.AutoRetry=autoRetryCheckBox.Checked;
-                ClientSettingsStore.Save(settings);};
+                SaveSettings(autoRetryCheckBox,EventArgs.Empty);};
             settingsFlow.Controls.Add(autoRetryCheckBox);
             saveLogsCheckBox=new CheckBox{Text="記録ファイルも保存する",AutoSize=true,Checked=settings.SaveDiagnosticLogs,
                 BackColor=Ui.Back,Margin=new Padding(0,0,18,4)};
@@ -288,6 +289,9 @@ namespace RoShopWatcher.Client {
                 // continuation starts the upload. Otherwise any outbox already waiting is sent
                 // straight away.
                 if(MemoryCaptureController.FindPendingCompletedCaptures().Count>0){
+                    // An outbox already waiting is sent after that capture even if it adds no batch.
+                    uploadAfterStartupCapture=Directory.Exists(LocalOutbox.DefaultDirectory)
+                        &&Directory.GetFiles(LocalOutbox.DefaultDirectory,"pending-*.json").Length>0;
                     StartNextPendingCapture();
                 }else{
                     StartUploading(false);
@@ -736,9 +740,10 @@ namespace RoShopWatcher.Client {
                             "ログ保存失敗",MessageBoxButtons.OK,MessageBoxIcon.Warning);
                     }
                     // An upload starts only when at least one sendable batch file was written. A
-                    // result holding only oversize observations does not start one.
-                    if(t.Result.Error==null && t.Result.Saved!=null && t.Result.Saved.BatchCount>0){
-                        StartUploading(false);
+                    // result holding only oversize observations does not start one, unless an
+                    // outbox was already waiting at start.
+                    if(t.Result.Error==null && t.Result.Saved!=null && t.Result.Saved.BatchCount>0 || uploadAfterStartupCapture){
+                        uploadAfterStartupCapture=false;StartUploading(false);
                     }
                     // Pending captures are drained one at a time, each continuation starting the
                     // next. This can overlap with an upload that is already running.

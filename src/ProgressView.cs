@@ -218,6 +218,7 @@ namespace RoShopWatcher.Client
                 }
 
                 g.Clip = previousClip;
+                previousClip.Dispose();
             }
         }
 

@@ -85,6 +85,8 @@ namespace RoShopWatcher.Client {
             targetBox.DropDownStyle = ComboBoxStyle.DropDownList;
             targetBox.SetBounds(14, 36, 298, 28);
             targetCard.Controls.Add(targetBox);
+            // With several clients the refresh selects none, so picking one enables the attach.
+            targetBox.SelectedIndexChanged += delegate { attachButton.Enabled = !busy && targetBox.SelectedItem != null; };
             refreshButton.Text = "再検出"; refreshButton.SetBounds(322, 34, 78, 32); refreshButton.Backdrop = Ui.Card;
             refreshButton.Click += async delegate { await RefreshTargets(); };
             targetCard.Controls.Add(refreshButton);
@@ -140,8 +142,9 @@ namespace RoShopWatcher.Client {
             Load += async delegate { await RefreshTargets(); };
             FormClosing += delegate(object sender, FormClosingEventArgs e) {
                 // A close during a scan is cancelled and replayed later. Cancelling the token
-                // makes the scan unwind, and its finally block closes the form.
-                if (busy) { closeAfterStop = true; if (discoveryStop != null) discoveryStop.Cancel(); e.Cancel = true; statusLabel.Text = "読み取り中です。完了後に閉じてください。"; return; }
+                // makes the scan unwind, and its finally block closes the form. A refresh or
+                // attach has no such block, so a close during one is only refused.
+                if (busy) { if (discoveryStop != null) { closeAfterStop = true; discoveryStop.Cancel(); } e.Cancel = true; statusLabel.Text = "読み取り中です。完了後に閉じてください。"; return; }
                 closing = true;
                 if (session != null) { session.Dispose(); session = null; }
             };

@@ -37,7 +37,8 @@ namespace RoShopWatcher.Client.Tests
         public void LoadTakesTheOverrideOnlyForItsOwnBuild()
         {
             var path = Path.Combine(CompatibilityProfiles.DirectoryPath, "local-override.json");
-            using (new ScratchFiles(new[] { CompatibilityProfiles.DirectoryPath }, path))
+            var official = Path.Combine(CompatibilityProfiles.DirectoryPath, "official.json");
+            using (new ScratchFiles(new[] { CompatibilityProfiles.DirectoryPath }, path, official))
             {
                 Directory.CreateDirectory(CompatibilityProfiles.DirectoryPath);
                 File.WriteAllText(path, new JavaScriptSerializer().Serialize(Profile("0x20", "0x10")));
@@ -47,6 +48,10 @@ namespace RoShopWatcher.Client.Tests
                 Assert.Null(CompatibilityProfiles.Load(new string('b', 64), 4096));
                 // A broken file is passed over rather than thrown.
                 File.WriteAllText(path, "{");
+                Assert.Null(CompatibilityProfiles.Load(Sha, 4096));
+                // So are a field of the wrong type and an official file whose base64 is broken.
+                File.WriteAllText(path, "{\"Sha256\":\"" + Sha + "\",\"ImageSize\":4096,\"WorldRvas\":\"0x10\",\"MapRva\":\"0x20\"}");
+                File.WriteAllText(official, "{\"payload_base64\":\"not base64\",\"signature_base64\":\"not base64\"}");
                 Assert.Null(CompatibilityProfiles.Load(Sha, 4096));
             }
         }

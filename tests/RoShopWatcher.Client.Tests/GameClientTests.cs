@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using System.Windows.Forms;
 using Xunit;
 
 namespace RoShopWatcher.Client.Tests
@@ -159,6 +160,47 @@ namespace RoShopWatcher.Client.Tests
                     Assert.Contains(client.Flow, session.Flows());
                 }
             }
+        }
+
+        // The wizard with two clients: the refresh selects neither, and the user picks one. A close
+        // while the refresh runs is refused, and a later scan, which fails at once here with two
+        // clients and no pktmon, leaves the window open. Message boxes are closed as they come.
+        [Fact]
+        public void WizardAttachesThePickedClientAndAScanDoesNotReplayARefusedClose()
+        {
+            using (new TemporaryDataHome())
+            using (var first = new RunningClient("Noatun"))
+            using (new RunningClient("Noatun"))
+                MainFormTests.OnUiThread(() =>
+                {
+                    using (var form = new WizardForm())
+                    using (var dismiss = new System.Windows.Forms.Timer { Interval = 100 })
+                    {
+                        dismiss.Tick += delegate { foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) box.Close(); };
+                        dismiss.Start();
+                        var controls = MainFormTests.All(form).ToList();
+                        var buttons = controls.OfType<Button>().ToDictionary(b => b.Text);
+                        var targets = controls.OfType<ComboBox>().First();
+                        form.Show();
+                        form.Close();
+                        MainFormTests.PumpUntil(() => buttons["再検出"].Enabled);
+                        Assert.Equal(2, targets.Items.Count);
+                        Assert.False(buttons["確認"].Enabled);
+                        targets.SelectedItem = targets.Items.Cast<WizardTarget>().Single(t => t.ProcessId == first.Process.Id);
+                        Assert.True(buttons["確認"].Enabled);
+                        buttons["確認"].PerformClick();
+                        MainFormTests.PumpUntil(() => buttons["マップ確認を開始"].Enabled);
+                        Assert.Contains(controls.OfType<Label>(), label => label.Text.Contains(first.Profile.Sha256));
+                        controls.OfType<ComboBox>().ElementAt(1).SelectedItem = "Noatun";
+                        buttons["マップ確認を開始"].PerformClick();
+                        MainFormTests.PumpUntil(() => buttons["マップ確認を開始"].Enabled);
+                        var end = DateTime.UtcNow.AddMilliseconds(500);
+                        MainFormTests.PumpUntil(() => DateTime.UtcNow > end);
+                        Assert.False(form.IsDisposed);
+                        Assert.Contains(controls.OfType<Label>(), label => label.Text == "マップ確認に失敗しました。");
+                        form.Close();
+                    }
+                });
         }
 
         // The wizard's map scan, run as root with the pktmon stand-in, which the scan starts as

@@ -53,6 +53,23 @@ namespace RoShopWatcher.Client.Tests
         }
 
         [Fact]
+        public void SaveMeasuresListingsWhoseJsonRunsMegabytesPastTheCap()
+        {
+            using (var scratch = Scratch())
+            {
+                // Two listings of 3,000,000 characters overfill one batch together, and one of
+                // 8,000,000 is an oversize file of its own.
+                var parsed = new CaptureParseResult { CaptureId = Guid.NewGuid().ToString("N") };
+                foreach (var length in new[] { 3000000, 3000000, 8000000 })
+                    parsed.Shops.Add(new ShopObservation { ObservationId = "o" + parsed.Shops.Count, ShopName = new string('a', length) });
+                var saved = LocalOutbox.Save(parsed);
+                scratch.Created.AddRange(saved.FilePaths);
+                Assert.Equal(new[] { "pending-001", "pending-002", "oversize-003" },
+                    saved.FilePaths.Select(p => Path.GetFileName(p).Split('-')).Select(n => n[0] + "-" + n[2]));
+            }
+        }
+
+        [Fact]
         public void SaveTwiceGivesTheSameFilesAndADifferentFileUnderTheNameIsRefused()
         {
             using (var scratch = Scratch())

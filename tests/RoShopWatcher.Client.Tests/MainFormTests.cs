@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
@@ -12,7 +13,7 @@ namespace RoShopWatcher.Client.Tests
 {
     public class MainFormTests
     {
-        private static IEnumerable<Control> All(Control parent)
+        internal static IEnumerable<Control> All(Control parent)
         {
             return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
         }
@@ -24,26 +25,40 @@ namespace RoShopWatcher.Client.Tests
             return events[typeof(Control).GetField("ClickEvent", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)];
         }
 
-        private static void PumpUntil(Func<bool> done)
+        internal static void PumpUntil(Func<bool> done)
         {
             for (var end = DateTime.UtcNow.AddSeconds(10); !done() && DateTime.UtcNow < end; Thread.Sleep(10)) Application.DoEvents();
         }
 
         /// <summary>
-        /// The window runs on its own STA thread with the Forms synchronization context, as under
-        /// Application.Run, so the form's async continuations come back to it.
+        /// The windows run on one STA thread with the Forms synchronization context, as under
+        /// Application.Run, so the form's async continuations come back to it. It is one thread for
+        /// all tests because Mono's context posts through a control made on the first thread that
+        /// used it.
         /// </summary>
-        private static void OnUiThread(Action body)
+        private static readonly BlockingCollection<Action> UiWork = StartUiThread();
+
+        private static BlockingCollection<Action> StartUiThread()
         {
-            Exception failure = null;
+            var work = new BlockingCollection<Action>();
             var thread = new Thread(() =>
             {
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                try { body(); } catch (Exception ex) { failure = ex; }
-            });
+                foreach (var body in work.GetConsumingEnumerable()) body();
+            }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            thread.Join();
+            return work;
+        }
+
+        internal static void OnUiThread(Action body)
+        {
+            Exception failure = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                UiWork.Add(() => { try { body(); } catch (Exception ex) { failure = ex; } finally { done.Set(); } });
+                done.Wait();
+            }
             if (failure != null) throw new Exception("UI thread failed", failure);
         }
 
