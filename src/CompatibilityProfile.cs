@@ -497,7 +497,7 @@ namespace RoShopWatcher.Client
                     ? (parsed.Shops.Any(shop => shop.RecordKind != "position")
                         ? "今回の記録: サーバー・マップを露店情報へ照合できませんでした"
                         : "今回の記録: 商品一覧の露店情報なし")
-                    : "今回の記録: 露店 " + contextVerified.Count(shop => shop.RecordKind != "position") + " 件";
+                    : "今回の記録: 露店 " + contextVerified.Count + " 件";
             }
         }
 
