@@ -13,7 +13,7 @@ namespace RoShopWatcher.Client
     internal static class LocalOutbox
     {
         private const int MaximumObservationsPerFile = 100;
-        private const int MaximumBytesPerFile = 5 * 1024 * 1024;
+        internal const int MaximumBytesPerFile = 5 * 1024 * 1024;
         private const int MaximumOversizeJsonLength = 64 * 1024 * 1024;
         private const string SizingSubmissionId = "00000000000000000000000000000000";
 

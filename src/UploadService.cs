@@ -65,11 +65,11 @@ namespace RoShopWatcher.Client
                     || (!settings.AutoRetry && retry.Attempts > 0))) continue;
 
                 byte[] raw = File.ReadAllBytes(file);
-                // Records over 5 MiB (5 × 1024 × 1024 = 5242880) are skipped, which matches
+                // Records over the outbox's 5 MiB file cap are skipped, which matches
                 // MaxJsonLength below.
-                if (raw.Length > 5242880) continue;
-                JavaScriptSerializer savedSeriailzer = new JavaScriptSerializer { MaxJsonLength = 5242880 };
-                var decodedSavedData = savedSeriailzer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(Encoding.UTF8.GetString(raw));
+                if (raw.Length > LocalOutbox.MaximumBytesPerFile) continue;
+                JavaScriptSerializer savedSerializer = new JavaScriptSerializer { MaxJsonLength = LocalOutbox.MaximumBytesPerFile };
+                var decodedSavedData = savedSerializer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(Encoding.UTF8.GetString(raw));
                 // The server must echo this id before the record counts as accepted.
                 string submissionId = Convert.ToString(decodedSavedData["submission_id"], CultureInfo.InvariantCulture);
                 for (int postAttempt = 0; postAttempt < 3; postAttempt++)
@@ -138,7 +138,7 @@ namespace RoShopWatcher.Client
                     {
                         try
                         {
-                            var data = savedSeriailzer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(body);
+                            var data = savedSerializer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(body);
                             string status = Convert.ToString(data["status"]);
                             rowAccepted = data.ContainsKey("ok") && data["ok"] is bool
                                 && (bool)data["ok"] && Convert.ToString(data["submission_id"]) == submissionId
