@@ -77,7 +77,7 @@ namespace RoShopWatcher.Client {
                         roFilter.BindPath(etl);
                         CommandResult start = RunPktmon(pktmon, directory, new[] {
                             "start", "--capture", "--comp", "nics", "--type", "all", "--pkt-size", "0", "--flags", "0x033",
-                            "--file-size", "128", "--log-mode", "memory", "--file-name", etl
+                            "--file-size", PktmonBufferSizeMb.ToString(CultureInfo.InvariantCulture), "--log-mode", "memory", "--file-name", etl
                         }, 45);
                         if (start.ExitCode != 0) throw new InvalidOperationException("パケット受信を開始できませんでした。");
                         captureStarted = true;
@@ -171,8 +171,8 @@ namespace RoShopWatcher.Client {
                         // PktMon session is running.
                         if (healthFinal.ExitCode != 0 || !roFilter.OwnsLogger(healthFinal.Output)) throw new InvalidOperationException("取得処理の所有状態を確認できません。");
 
-                        CommandResult stop2 = RunPktmon(pktmon, directory, new[] { "stop" }, 60);
-                        if (stop2.ExitCode != 0) throw new InvalidOperationException("パケット受信を停止できません。");
+                        CommandResult stopCommand = RunPktmon(pktmon, directory, new[] { "stop" }, 60);
+                        if (stopCommand.ExitCode != 0) throw new InvalidOperationException("パケット受信を停止できません。");
                         captureStarted = false;
                         CommandResult stoppedState = RunPktmon(pktmon, directory, new[] { "status", "--buffer-info" }, 15);
                         if (stoppedState.ExitCode != 0 || !IsConfirmedIdle(stoppedState.Output))
@@ -187,7 +187,7 @@ namespace RoShopWatcher.Client {
                         status("受信停止。マップ名とメモリ候補を照合しています…");
 
                         stage = "convert";
-                        string stopEtl = ResolveEtl(directory, stop2.Output);
+                        string stopEtl = ResolveEtl(directory, stopCommand.Output);
                         string pcap = Path.Combine(directory, "discovery.pcapng");
                         CommandResult convert = RunPktmon(pktmon, directory, new[] { "etl2pcap", stopEtl, "--out", pcap }, 120);
                         if (convert.ExitCode != 0) throw new InvalidOperationException("パケットを解析用に変換できません。");
@@ -1092,7 +1092,7 @@ namespace RoShopWatcher.Client {
                     if (status != 0) return null;
                     return new LoggerIdentity {
                         Guid = properties.Guid, Handle = properties.HistoricalContext,
-                        Thread = ((IntPtr)properties.LoggerThreadId).ToInt64(),
+                        Thread = properties.LoggerThreadId.ToInt64(),
                         Memory = (properties.LogFileMode & 0x400) != 0
                     };
                 } finally {
@@ -1183,7 +1183,7 @@ namespace RoShopWatcher.Client {
                     // with a null buffer returns 122 (ERROR_INSUFFICIENT_BUFFER) and the required
                     // size. Sizes outside 4 bytes to 4 MiB are rejected before any allocation.
                     int size = 0; uint status = GetExtendedTcpTable(IntPtr.Zero, ref size, false, 2, 5, 0);
-                    if (((status != 122 && status != 0) || size < 4 || size > 4194304)) throw new InvalidOperationException("ro_filter_tcp_table_unavailable");
+                    if ((status != 122 && status != 0) || size < 4 || size > 4194304) throw new InvalidOperationException("ro_filter_tcp_table_unavailable");
                     IntPtr data = Marshal.AllocHGlobal(size);
                     try {
                         status = GetExtendedTcpTable(data, ref size, false, 2, 5, 0);
