@@ -121,8 +121,8 @@ namespace RoShopWatcher.Client
                         request.Abort, stop, DownloadTimeoutMilliseconds);
                     // Verification runs before saving, so a download that fails the signature or
                     // range checks never replaces official.json.
-                    var text = downloaded; stop.ThrowIfCancellationRequested(); VerifySigned(text);
-                    Directory.CreateDirectory(DirectoryPath); AtomicFile.Write(Path.Combine(DirectoryPath, "official.json"), text);
+                    stop.ThrowIfCancellationRequested(); VerifySigned(downloaded);
+                    Directory.CreateDirectory(DirectoryPath); AtomicFile.Write(Path.Combine(DirectoryPath, "official.json"), downloaded);
                     status("対応情報を確認しました。次の測定開始時に読み込みます。"); return;
                 }
                 catch (Exception) { stop.ThrowIfCancellationRequested(); }
