@@ -15,7 +15,7 @@ namespace RoShopWatcher.Client {
         private readonly ClientSettings settings;
         private readonly MemoryCaptureController captureController=new MemoryCaptureController();
         private readonly CheckBox saveLogsCheckBox;
-        private readonly FolderPathLabel logDirectoryTextBox;
+        private readonly FolderPathLabel logDirectoryLabel;
         private readonly Label statusLabel;
         private readonly Label progressLabel;
         private readonly ProgressView progressBar;
@@ -217,12 +217,12 @@ namespace RoShopWatcher.Client {
             logFolderRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
             logFolderRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             logFolderRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            logDirectoryTextBox=new FolderPathLabel{Dock=DockStyle.Fill,Margin=new Padding(0,0,8,0),
+            logDirectoryLabel=new FolderPathLabel{Dock=DockStyle.Fill,Margin=new Padding(0,0,8,0),
                 Text=settings.LogDirectory??ClientSettings.CreateDefault().LogDirectory};
             var pathTip=new ToolTip();
-            pathTip.SetToolTip(logDirectoryTextBox,logDirectoryTextBox.Text);
-            logDirectoryTextBox.TextChanged+=delegate{pathTip.SetToolTip(logDirectoryTextBox,logDirectoryTextBox.Text);};
-            logFolderRow.Controls.Add(logDirectoryTextBox,0,0);
+            pathTip.SetToolTip(logDirectoryLabel,logDirectoryLabel.Text);
+            logDirectoryLabel.TextChanged+=delegate{pathTip.SetToolTip(logDirectoryLabel,logDirectoryLabel.Text);};
+            logFolderRow.Controls.Add(logDirectoryLabel,0,0);
             var browseButton=new RoundButton{Text="選択",Compact=true,Backdrop=Ui.Back,Anchor=AnchorStyles.Right,
                 Margin=new Padding(0,0,8,0)};
             browseButton.Click+=ChooseLogDirectory;logFolderRow.Controls.Add(browseButton,1,0);
@@ -607,13 +607,13 @@ namespace RoShopWatcher.Client {
                 browser.Description="ログを保存するフォルダーを選択してください。";
                 // If the current path no longer exists, the dialog opens at the default data root
                 // instead.
-                browser.SelectedPath=Directory.Exists(logDirectoryTextBox.Text)
-                    ?logDirectoryTextBox.Text:AppPaths.DefaultDataRoot;
+                browser.SelectedPath=Directory.Exists(logDirectoryLabel.Text)
+                    ?logDirectoryLabel.Text:AppPaths.DefaultDataRoot;
                 if(browser.ShowDialog(this)==DialogResult.OK){
                     settings.LogDirectory=browser.SelectedPath;
                     // SaveSettings reads the label text, so the text must be updated before
                     // saving.
-                    logDirectoryTextBox.Text=settings.LogDirectory;
+                    logDirectoryLabel.Text=settings.LogDirectory;
                     SaveSettings(sender,e);
                 }
             }
@@ -633,7 +633,7 @@ namespace RoShopWatcher.Client {
         private void SaveSettings(object sender,EventArgs e){
             // Both the checkbox and the path are saved from the controls. Only IO and access
             // errors are caught here.
-            settings.SaveDiagnosticLogs=saveLogsCheckBox.Checked;settings.LogDirectory=logDirectoryTextBox.Text;
+            settings.SaveDiagnosticLogs=saveLogsCheckBox.Checked;settings.LogDirectory=logDirectoryLabel.Text;
             try{ClientSettingsStore.Save(settings);}
             catch(IOException){statusLabel.Text="設定を保存できませんでした。保存先へのアクセスを確認してください。";}
             catch(UnauthorizedAccessException){statusLabel.Text="設定を保存できませんでした。保存先へのアクセスを確認してください。";}
