@@ -59,7 +59,7 @@ namespace RoShopWatcher.Client
             if (Mod(candidate * candidate) != x2) candidate = Mod(candidate * BigInteger.ModPow(2, (P - 1) / 4, P));
             // x = 0 has no negative form, so a set sign bit on it is rejected.
             if (Mod(candidate * candidate) != x2 || (candidate.IsZero && sign == 1)) throw new ArgumentException();
-            if (((candidate.IsEven ? 0 : 1) != sign)) candidate = P - candidate;
+            if ((candidate.IsEven ? 0 : 1) != sign) candidate = P - candidate;
             return new Point(candidate, y);
         }
         public static bool Verify(byte[] key, byte[] message, byte[] signature)

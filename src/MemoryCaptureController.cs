@@ -137,16 +137,14 @@ namespace RoShopWatcher.Client
             // has not written its first state. This still passes through the gate, so a helper
             // that already exited becomes an error.
             if (!File.Exists(path)) return GateHelperState(new CaptureState { SessionId = sessionId, Status = "starting", Stage = "uac", Message = "管理者用処理の応答を待っています。" });
+            try
             {
-                try
-                {
-                    string json = File.ReadAllText(path, Encoding.UTF8);
-                    CaptureState state = new JavaScriptSerializer().Deserialize<CaptureState>(json);
-                    return GateHelperState(state);
-                }
-                catch (IOException) { return new CaptureState { SessionId = sessionId, Status = "starting", Stage = "state", Message = "記録状態を読み込んでいます。" }; }
-                catch (ArgumentException) { return new CaptureState { SessionId = sessionId, Status = "starting", Stage = "state", Message = "記録状態を読み込んでいます。" }; }
+                string json = File.ReadAllText(path, Encoding.UTF8);
+                CaptureState state = new JavaScriptSerializer().Deserialize<CaptureState>(json);
+                return GateHelperState(state);
             }
+            catch (IOException) { return new CaptureState { SessionId = sessionId, Status = "starting", Stage = "state", Message = "記録状態を読み込んでいます。" }; }
+            catch (ArgumentException) { return new CaptureState { SessionId = sessionId, Status = "starting", Stage = "state", Message = "記録状態を読み込んでいます。" }; }
         }
 
         public void ReleaseSession()

@@ -450,7 +450,7 @@ namespace RoShopWatcher.Client
                                     coveringSample.Map == before.Map && coveringSample.Pid == before.Pid &&
                                     coveringSample.StartTicks == before.StartTicks && coveringSample.Flows != null &&
                                     coveringSample.Flows.Contains(shop.ConnectionFlow);
-                                if ((!sameCapture) || previousInWindow != null &&
+                                if (!sameCapture || previousInWindow != null &&
                                     (coveringSample.AtUtc - previousInWindow.AtUtc).TotalSeconds > 1.0)
                                 {
                                     inWindowSamplesContinuous = false;
