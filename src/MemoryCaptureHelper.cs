@@ -1278,7 +1278,7 @@ namespace RoShopWatcher.Client {
                 }
             }
             internal void Event(string kind, object details) {
-                if (kind == "capture_started") captureDeadline = DateTime.UtcNow.AddSeconds(300);
+                if (kind == "capture_started") captureDeadline = DateTime.UtcNow.AddSeconds(MaximumCaptureSeconds);
                 // At most 2048 events are kept, but ro-filter.json is rewritten on every call.
                 if (events.Count < 2048) events.Add(new { at_utc = DateTime.UtcNow.ToString("o"), elapsed_ms = clock.ElapsedMilliseconds, kind, details });
                 Persist();
